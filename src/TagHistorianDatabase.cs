@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using MongoDB.Bson;
 using MongoDB.Driver;
+using MongoDB.Driver.Linq;
 using NationalInstruments.Skyline.MessageBus;
 using NationalInstruments.Skyline.MessageBus.Interfaces;
 using NationalInstruments.Skyline.SkylineMessageLibrary.TagMessageObjects;
@@ -1275,21 +1276,21 @@ namespace NationalInstruments.Skyline.TagHistorian
                 if (historicalValueUpdateModel.ExpirationDate.HasValue)
                 {
                     var expirationDateTarget = historicalValueUpdateModel.ExpirationDate ?? DateTime.UtcNow;
-                    // Index -1 turns into Mongo's positional '$' operator, which updates the first
-                    // array element matched by the filter in the same update.
-                    updateDefinition = Builders<MetadataModel>.Update.Set(m => m.Values[-1].ExpirationDate, expirationDateTarget);
+                    // FirstMatchingElement turns into Mongo's positional '$' operator, which updates
+                    // the first array element matched by the filter in the same update.
+                    updateDefinition = Builders<MetadataModel>.Update.Set(m => m.Values.FirstMatchingElement().ExpirationDate, expirationDateTarget);
                     // OneDecimation holds a copy of the value, so its expiry is updated separately
                     // to keep the two copies the same.
-                    oneDecimationUpdateDefinition = Builders<MetadataModel>.Update.Set(m => m.OneDecimation[-1].ExpirationDate, expirationDateTarget);
+                    oneDecimationUpdateDefinition = Builders<MetadataModel>.Update.Set(m => m.OneDecimation.FirstMatchingElement().ExpirationDate, expirationDateTarget);
                 }
                 if (historicalValueUpdateModel.Properties != null)
                 {
                     // When both an expiry and properties are given, they join into one update
                     // definition per array.
-                    updateDefinition = updateDefinition?.Set(m => m.Values[-1].Properties, historicalValueUpdateModel.Properties)
-                        ?? Builders<MetadataModel>.Update.Set(m => m.Values[-1].Properties, historicalValueUpdateModel.Properties);
-                    oneDecimationUpdateDefinition = oneDecimationUpdateDefinition?.Set(m => m.OneDecimation[-1].Properties, historicalValueUpdateModel.Properties)
-                        ?? Builders<MetadataModel>.Update.Set(m => m.OneDecimation[-1].Properties, historicalValueUpdateModel.Properties);
+                    updateDefinition = updateDefinition?.Set(m => m.Values.FirstMatchingElement().Properties, historicalValueUpdateModel.Properties)
+                        ?? Builders<MetadataModel>.Update.Set(m => m.Values.FirstMatchingElement().Properties, historicalValueUpdateModel.Properties);
+                    oneDecimationUpdateDefinition = oneDecimationUpdateDefinition?.Set(m => m.OneDecimation.FirstMatchingElement().Properties, historicalValueUpdateModel.Properties)
+                        ?? Builders<MetadataModel>.Update.Set(m => m.OneDecimation.FirstMatchingElement().Properties, historicalValueUpdateModel.Properties);
                 }
                 // Models that change neither the expiry nor the properties are skipped without any
                 // database call.

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Text;
 using NationalInstruments.Skyline.SkylineUtilities.Http;
+using Newtonsoft.Json;
 
 namespace NationalInstruments.Skyline.TagHistorian.HttpObjects
 {
@@ -8,6 +9,7 @@ namespace NationalInstruments.Skyline.TagHistorian.HttpObjects
     {
         public List<HttpHistoricalValueUpdate> Values { get; }
 
+        [JsonConstructor]
         public HttpUpdateValuesRequestBody(List<HttpHistoricalValueUpdate> values)
         {
             Values = values;
