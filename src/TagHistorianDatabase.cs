@@ -1141,7 +1141,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                     _traceLogger.Error("Database error while deleting historical values: " + e.Message);
                     return new Error(TagHistorianErrorCodes.DatabaseError);
                 }
-                 catch (FormatException)
+                 catch (Exception e) when (e is FormatException || e.InnerException is FormatException)
                     {
                         return new Error(TagHistorianErrorCodes.InvalidId, historicalValueModel.Id);
                     }
@@ -1195,7 +1195,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                     _traceLogger.Error("Database error while deleting historical values: " + e.Message);
                     return new Error(TagHistorianErrorCodes.DatabaseError);
                 }
-                 catch (FormatException)
+                 catch (Exception e) when (e is FormatException || e.InnerException is FormatException)
                     {
                         return new Error(TagHistorianErrorCodes.InvalidId, id);
                     }
