@@ -227,6 +227,7 @@ namespace NationalInstruments.Skyline.SkylineMessageLibrary.HttpMessages
         [JsonIgnore]
         public byte[] Body => Encoding.UTF8.GetBytes(BodyText ?? "");
 
+        [JsonIgnore]
         public override byte[] BodyBytes => Body;
     }
 
@@ -252,10 +253,6 @@ namespace NationalInstruments.Skyline.SkylineMessageLibrary.TagIngestionMessages
 {
     public class TagNewTagsIngestedBroadcast : Message
     {
-        public TagNewTagsIngestedBroadcast()
-        {
-        }
-
         public TagNewTagsIngestedBroadcast(MessageHeader header, byte[] body) : base(header, body)
         {
         }
@@ -316,10 +313,10 @@ namespace NationalInstruments.Skyline.SkylineMessageLibrary.TagHistorianMessages
     {
         public TagHistorianQueryResponse(Message request, TagHistorianValues values) : base(request)
         {
-            Values = values;
+            TagHistorianValues = values;
         }
 
-        public TagHistorianValues Values { get; }
+        public TagHistorianValues TagHistorianValues { get; }
     }
 
     public class TagHistorianUpdateValuesRequest : Message
@@ -415,10 +412,10 @@ namespace NationalInstruments.Skyline.SkylineMessageLibrary.TagHistorianMessages
     {
         public TagHistorianAsyncQueryDataRoutedMessage(Message request, TagHistorianAsyncValues values) : base(request)
         {
-            Values = values;
+            TagHistorianValues = values;
         }
 
-        public TagHistorianAsyncValues Values { get; }
+        public TagHistorianAsyncValues TagHistorianValues { get; }
     }
 
     public class TagHistorianAsyncQueryCompleteRoutedMessage : Message

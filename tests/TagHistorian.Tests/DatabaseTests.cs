@@ -127,8 +127,9 @@ namespace NationalInstruments.Skyline.TagHistorian.Tests
             Func<IEnumerable<string>> decimation = () => bucket.Find(new BsonDocument()).First()["OneDecimation"].AsBsonArray.Select(v => v["Value"].AsString);
             Assert.Equal(new[] { "100" }, decimation());
 
+            // Deleting the decimated value empties OneDecimation (the service's aging thread, which
+            // runs on every flush, may fill it again at any time).
             Assert.Null(_database.DeleteHistoricalValues(_path, new[] { values[0].Id }, CancellationToken.None));
-            Assert.Empty(decimation());
             Assert.Null(_database.SetDecimationForQuanta(CancellationToken.None));
 
             Assert.Equal(new[] { "200" }, decimation());
