@@ -293,10 +293,11 @@ namespace NationalInstruments.Skyline.MessageBus
         private readonly CancellationTokenSource _stop = new CancellationTokenSource();
         private readonly List<Thread> _consumers = new List<Thread>();
 
+        /// <param name="builder">The service's name and number of work consumers.</param>
+        /// <param name="shutdownEvent">The host's shutdown event: the host sets it, then disposes the service.</param>
         protected ManagedServiceBase(ManagedServiceBuilder builder, ManualResetEvent shutdownEvent)
         {
             _builder = builder;
-            ShutdownEvent = shutdownEvent;
             TraceLogger = new TraceLogger(builder.Name);
         }
 
@@ -306,8 +307,6 @@ namespace NationalInstruments.Skyline.MessageBus
         public event Action<Message, string> Published;
 
         public ITraceLogger TraceLogger { get; }
-
-        public ManualResetEvent ShutdownEvent { get; }
 
         /// <summary>
         /// The error the configuration gave, for the host; null when the service runs.
@@ -354,15 +353,14 @@ namespace NationalInstruments.Skyline.MessageBus
         /// <summary>
         /// Queues a message for the consumers; a message with no handler is logged and dropped.
         /// </summary>
-        public bool Deliver(GenericMessage message)
+        public void Deliver(GenericMessage message)
         {
             if (!_handlers.ContainsKey(message.Header.MessageName ?? ""))
             {
                 TraceLogger.Error("No handler for message '{0}'; dropped.", message.Header.MessageName);
-                return false;
+                return;
             }
             _work.Add(message);
-            return true;
         }
 
         private void Consume()

@@ -1,7 +1,7 @@
 // Stand-in for the maker's tag ingestion library: tags, and the tags kept in Redis.
 //
 // Layout in Redis: the set "nitag:paths" holds every tag path; the string "nitag:tag:<path>" holds
-// the tag as JSON ({"path", "type", "keywords", "properties"}). A tag's retention is its
+// the tag as JSON ({"path", "keywords", "properties"}). A tag's retention is its
 // "nitagRetention" property (NONE, DURATION, PERMANENT or COUNT); DURATION tags keep values for
 // "nitagHistoryTTLDays" days (default 30), COUNT tags keep "nitagMaxHistoryCount" values
 // (default 10000).
@@ -27,8 +27,6 @@ namespace NationalInstruments.Skyline.TagIngestion
         public const string MaxHistoryCountProperty = "nitagMaxHistoryCount";
 
         public string Path { get; set; }
-
-        public DataType Type { get; set; }
 
         public List<string> Keywords { get; set; }
 

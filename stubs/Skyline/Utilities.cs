@@ -53,7 +53,6 @@ namespace NationalInstruments.Skyline.SkylineUtilities.Http
     {
         Get,
         Post,
-        Put,
         Patch,
         Delete,
     }

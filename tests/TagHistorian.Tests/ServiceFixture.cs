@@ -139,7 +139,7 @@ namespace NationalInstruments.Skyline.TagHistorian.Tests
             {
                 updates = tags.Select(t => new
                 {
-                    tag = new { path = t.Path, type = "Int", properties = new Dictionary<string, string> { ["nitagRetention"] = t.Retention, ["nitagMaxHistoryCount"] = t.MaxCount } },
+                    tag = new { path = t.Path, properties = new Dictionary<string, string> { ["nitagRetention"] = t.Retention, ["nitagMaxHistoryCount"] = t.MaxCount } },
                     updates = Enumerable.Range(0, count).Select(i => new { value = new { type = "Int", value = i.ToString() }, timestamp = T0.AddSeconds(i) }),
                 }),
             });
