@@ -130,7 +130,7 @@ namespace NationalInstruments.Skyline.TagHistorian.Tests
 
         /// <summary>
         /// Ingests values 0, 1, ... one second apart from T0 for each tag, named by path and
-        /// retention, then flushes until every tag kept in history has been stored.
+        /// retention, then flushes until every value of the tags kept in history has been stored.
         /// </summary>
         public void Ingest(int count, params (string Path, string Retention, string MaxCount)[] tags)
         {
@@ -143,13 +143,15 @@ namespace NationalInstruments.Skyline.TagHistorian.Tests
                     updates = Enumerable.Range(0, count).Select(i => new { value = new { type = "Int", value = i.ToString() }, timestamp = T0.AddSeconds(i) }),
                 }),
             });
+            // A flush can take the buffer while a message's values are still being added.
             var stored = tags.Where(t => t.Retention != "NONE").Select(t => t.Path).ToList();
-            for (var i = 0; i < 30 && stored.Except(ProcessedPaths(mark)).Any(); ++i)
+            Func<bool> done = () => stored.All(p => ProcessedPaths(mark).Count(x => x == p) >= count);
+            for (var i = 0; i < 30 && !done(); ++i)
             {
                 Request("TagHistorianFlushValuesRequest", new { });
-                WaitFor(m => !stored.Except(ProcessedPaths(mark)).Any(), mark, 1);
+                WaitFor(m => done(), mark, 1);
             }
-            Assert.Empty(stored.Except(ProcessedPaths(mark)));
+            Assert.True(done());
         }
 
         private IEnumerable<string> ProcessedPaths(int mark)
