@@ -184,7 +184,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                     collectionName = MetadataCollectionNamePrefix + collectionId;
                 }
             }
-            catch (Exception e) when (e is MongoException || e is TimeoutException)
+            catch (Exception e) when (e is MongoException || e is TimeoutException || e.InnerException is MongoException || e.InnerException is TimeoutException)
             {
                 _traceLogger.Error("Database error while getting collection name for path: " + e.Message);
                 return new Error(TagHistorianErrorCodes.DatabaseError);
@@ -240,7 +240,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                 }
 
             }
-            catch (Exception e) when (e is MongoException || e is TimeoutException)
+            catch (Exception e) when (e is MongoException || e is TimeoutException || e.InnerException is MongoException || e.InnerException is TimeoutException)
             {
                 _traceLogger.Error("Database error while getting metadata collection: " + e.Message);
                 return new Error(TagHistorianErrorCodes.DatabaseError);
@@ -305,7 +305,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                             _database.GetCollection<MetadataModel>(requestedCollectionName);
                     }
                 }
-                catch (Exception e) when (e is MongoException || e is TimeoutException)
+                catch (Exception e) when (e is MongoException || e is TimeoutException || e.InnerException is MongoException || e.InnerException is TimeoutException)
                 {
                     _traceLogger.Error("Database error while getting metadata collection: " + e.Message);
                     return new Error(TagHistorianErrorCodes.DatabaseError);
@@ -378,7 +378,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                     // and the decimation stay in step.
                     metadataCollection.UpdateOneAsync(filter, updateDefinition, options, cancellationToken).Wait(cancellationToken);
                 }
-                catch (Exception e) when (e is MongoException || e is TimeoutException)
+                catch (Exception e) when (e is MongoException || e is TimeoutException || e.InnerException is MongoException || e.InnerException is TimeoutException)
                 {
                     _traceLogger.Error("Database error while inserting historical values: " + e.Message);
                     return new Error(TagHistorianErrorCodes.DatabaseError);
@@ -556,7 +556,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                 // totalCount is the number of values in range, independent of skip and take.
                 totalCount = totalSamplesSeen;
             }
-            catch (Exception e) when (e is MongoException || e is TimeoutException)
+            catch (Exception e) when (e is MongoException || e is TimeoutException || e.InnerException is MongoException || e.InnerException is TimeoutException)
             {
                 _traceLogger.Error("Database error while performing query: " + e.Message);
                 return new Error(TagHistorianErrorCodes.DatabaseError);
@@ -612,7 +612,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                     resultTime = getMin ? minOrMaxValue.Timestamp : minOrMaxValue.Timestamp + _quanta;
                 }
             }
-            catch (Exception e) when (e is MongoException || e is TimeoutException)
+            catch (Exception e) when (e is MongoException || e is TimeoutException || e.InnerException is MongoException || e.InnerException is TimeoutException)
             {
                 _traceLogger.Error("Database error while getting min or max time for path: " + e.Message);
                 return new Error(TagHistorianErrorCodes.DatabaseError);
@@ -673,7 +673,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                         return error;
                     }
                 }
-                catch (Exception e) when (e is MongoException || e is TimeoutException)
+                catch (Exception e) when (e is MongoException || e is TimeoutException || e.InnerException is MongoException || e.InnerException is TimeoutException)
                 {
                     _traceLogger.Error(
                         "Database error while getting one decimation for time quanta or range: " + e.Message);
@@ -731,7 +731,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                 // value is simply null.
                 value = result?.Values.FirstOrDefault();
             }
-            catch (Exception e) when (e is MongoException || e is TimeoutException)
+            catch (Exception e) when (e is MongoException || e is TimeoutException || e.InnerException is MongoException || e.InnerException is TimeoutException)
             {
                 _traceLogger.Error("Database error while getting one decimation: " + e.Message);
                 return new Error(TagHistorianErrorCodes.DatabaseError);
@@ -882,7 +882,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                         values.Add(value);
                     }
                 }
-                catch (Exception e) when (e is MongoException || e is TimeoutException)
+                catch (Exception e) when (e is MongoException || e is TimeoutException || e.InnerException is MongoException || e.InnerException is TimeoutException)
                 {
                     _traceLogger.Error("Database error while performing decimated query: " + e.Message);
                     return new Error(TagHistorianErrorCodes.DatabaseError);
@@ -998,7 +998,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                 }
                 _traceLogger.Log(_databaseAgingTracePoint, $"Found {bucketCounter} quanta buckets that contain samples.");
             }
-            catch (Exception e) when (e is MongoException || e is TimeoutException)
+            catch (Exception e) when (e is MongoException || e is TimeoutException || e.InnerException is MongoException || e.InnerException is TimeoutException)
             {
                 _traceLogger.Error("Database Error while aging count tags: " + e.Message);
                 return new Error(TagHistorianErrorCodes.DatabaseError);
@@ -1085,7 +1085,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                         values.AddRange(historicalValue.Values);
                     }
                 }
-                catch (Exception e) when (e is MongoException || e is TimeoutException)
+                catch (Exception e) when (e is MongoException || e is TimeoutException || e.InnerException is MongoException || e.InnerException is TimeoutException)
                 {
                     _traceLogger.Error("Database error while getting historical values: " + e.Message);
                     return new Error(TagHistorianErrorCodes.DatabaseError);
@@ -1136,7 +1136,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                     // the matching bucket the count drifts below the real number of values.
                     metadataCollection.UpdateOneAsync(filter, update, null, cancellationToken).Wait(cancellationToken);
                 }
-                catch (Exception e) when (e is MongoException || e is TimeoutException)
+                catch (Exception e) when (e is MongoException || e is TimeoutException || e.InnerException is MongoException || e.InnerException is TimeoutException)
                 {
                     _traceLogger.Error("Database error while deleting historical values: " + e.Message);
                     return new Error(TagHistorianErrorCodes.DatabaseError);
@@ -1190,7 +1190,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                     // UpdateMany covers the case where the same id appears in several buckets.
                     metadataCollection.UpdateManyAsync(filter, update, null, cancellationToken).Wait(cancellationToken);
                 }
-                catch (Exception e) when (e is MongoException || e is TimeoutException)
+                catch (Exception e) when (e is MongoException || e is TimeoutException || e.InnerException is MongoException || e.InnerException is TimeoutException)
                 {
                     _traceLogger.Error("Database error while deleting historical values: " + e.Message);
                     return new Error(TagHistorianErrorCodes.DatabaseError);
@@ -1241,7 +1241,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                     .Inc(v => v.Count, -1);
                 metadataCollection.UpdateManyAsync(filter, update, null, cancellationToken).Wait(cancellationToken);
             }
-            catch (Exception e) when (e is MongoException || e is TimeoutException)
+            catch (Exception e) when (e is MongoException || e is TimeoutException || e.InnerException is MongoException || e.InnerException is TimeoutException)
             {
                 _traceLogger.Error("Database error while deleting historical values by date range: " + e.Message);
                 return new Error(TagHistorianErrorCodes.DatabaseError);
@@ -1390,7 +1390,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                 metadataCollections.AddRange(
                     collections.Select(collection => collection["name"].AsString));
             }
-            catch (Exception e) when (e is MongoException || e is TimeoutException)
+            catch (Exception e) when (e is MongoException || e is TimeoutException || e.InnerException is MongoException || e.InnerException is TimeoutException)
             {
                 _traceLogger.Error("Database error while deleting expired values: " + e.Message);
                 return new Error(TagHistorianErrorCodes.DatabaseError);
@@ -1434,7 +1434,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                     metadataCollection.UpdateManyAsync(decimatedFilter, decimatedUpdate, null, cancellationToken)
                         .Wait(cancellationToken);
                 }
-                catch (Exception e) when (e is MongoException || e is TimeoutException)
+                catch (Exception e) when (e is MongoException || e is TimeoutException || e.InnerException is MongoException || e.InnerException is TimeoutException)
                 {
                     _traceLogger.Error("Database error while deleting expired values: " + e.Message);
                     return new Error(TagHistorianErrorCodes.DatabaseError);
@@ -1468,7 +1468,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                 var filter = Builders<MetadataModel>.Filter.Size(v => v.Values, 0);
                 metadataCollection.DeleteManyAsync(filter, cancellationToken).Wait(cancellationToken);
             }
-            catch (Exception e) when (e is MongoException || e is TimeoutException)
+            catch (Exception e) when (e is MongoException || e is TimeoutException || e.InnerException is MongoException || e.InnerException is TimeoutException)
             {
                 _traceLogger.Error("Database error while deleting empty quanta: " + e.Message);
                 return new Error(TagHistorianErrorCodes.DatabaseError);
@@ -1516,7 +1516,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                     }
                 }
             }
-            catch (Exception e) when (e is MongoException || e is TimeoutException)
+            catch (Exception e) when (e is MongoException || e is TimeoutException || e.InnerException is MongoException || e.InnerException is TimeoutException)
             {
                 _traceLogger.Error("Database error while setting decimation for quanta: " + e.Message);
                 return new Error(TagHistorianErrorCodes.DatabaseError);

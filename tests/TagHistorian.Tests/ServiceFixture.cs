@@ -20,9 +20,16 @@ namespace NationalInstruments.Skyline.TagHistorian.Tests
         private readonly Process _process;
         private readonly List<JObject> _published = new List<JObject>();
 
-        public ServiceFixture()
+        public ServiceFixture() : this(AppContext.BaseDirectory)
         {
-            _process = StartServiceMonitor(AppContext.BaseDirectory);
+        }
+
+        /// <summary>
+        /// The service with the settings of the Config folder in the given working directory.
+        /// </summary>
+        internal ServiceFixture(string workingDirectory)
+        {
+            _process = StartServiceMonitor(workingDirectory);
             _process.OutputDataReceived += (sender, e) =>
             {
                 if (e.Data != null)

@@ -1,6 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -246,21 +249,89 @@ namespace NationalInstruments.Skyline.TagHistorian.Tests
             Assert.Equal(new[] { "3", "4" }, _service.Values(path).Select(v => (string)v["value"]));
         }
 
-        [Fact]
-        public void AWrongMongoPasswordStopsTheProgram()
+        /// <summary>
+        /// A working directory whose Config/TagHistorian.json has the given setting changed.
+        /// </summary>
+        private static string ConfigFolder(string key, string value)
         {
             var folder = Directory.CreateTempSubdirectory().FullName;
             Directory.CreateDirectory(Path.Combine(folder, "Config"));
             var settings = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Config", "TagHistorian.json")));
-            settings["TagHistorian"]["Mongo.Password"] = "wrong";
+            settings["TagHistorian"][key] = value;
             File.WriteAllText(Path.Combine(folder, "Config", "TagHistorian.json"), settings.ToString());
+            return folder;
+        }
 
-            using var process = ServiceFixture.StartServiceMonitor(folder);
+        [Fact]
+        public void AWrongMongoPasswordStopsTheProgram()
+        {
+            using var process = ServiceFixture.StartServiceMonitor(ConfigFolder("Mongo.Password", "wrong"));
             var errors = process.StandardError.ReadToEndAsync();
             Assert.True(process.WaitForExit(60000));
 
             Assert.Equal(1, process.ExitCode);
             Assert.Contains("TagHistorian.InvalidConfiguration", errors.Result);
+        }
+
+        /// <summary>
+        /// The MongoDB stand-in on the given port, once it accepts connections.
+        /// </summary>
+        private static Process StartMongod(int port, string password)
+        {
+            var info = new ProcessStartInfo("/usr/bin/python3") { RedirectStandardError = true };
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "mongod.py"));
+            info.ArgumentList.Add(port.ToString());
+            info.ArgumentList.Add("nitaghistorian");
+            info.ArgumentList.Add(password);
+            var process = Process.Start(info);
+            for (var i = 0; i < 100; ++i)
+            {
+                try
+                {
+                    using (new TcpClient("localhost", port))
+                    {
+                        return process;
+                    }
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+            throw new TimeoutException("The MongoDB stand-in did not start.");
+        }
+
+        [Fact]
+        public void ADatabaseThatStartsRefusingGivesDatabaseErrorsAndTheServiceGoesOn()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var password = (string)JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Config", "TagHistorian.json")))["TagHistorian"]["Mongo.Password"];
+            var mongod = StartMongod(port, password);
+            try
+            {
+                using var service = new ServiceFixture(ConfigFolder("Mongo.Port", port.ToString()));
+                var path = _prefix + "refused";
+                service.Ingest(1, (path, "PERMANENT", null));
+
+                // The database comes back with another password, so every operation fails.
+                mongod.Kill();
+                mongod.WaitForExit();
+                mongod = StartMongod(port, "changed");
+
+                // The indexing and aging threads outlive the failed writes: the flush is answered.
+                service.Ingest(1, (path, "PERMANENT", null));
+                var values = service.Request("TagHistorianQueryRequest", new { paths = new[] { path }, take = 10, startTime = DateTime.MinValue, endTime = DateTime.MaxValue })["body"]["tagHistorianValues"];
+
+                Assert.Equal("TagHistorian.DatabaseError", (string)values["errors"]["innerErrors"][0]["name"]);
+                Assert.Equal(new[] { path }, values["failed"].Select(f => (string)f));
+            }
+            finally
+            {
+                mongod.Kill();
+            }
         }
     }
 }
