@@ -568,7 +568,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                 return HttpUtility.CreateHttpResponse(request);
             }
 
-            return HttpUtility.CreateHttpResponse(request, new HttpUpdateValuesResponseBody(failed.Select(f => f.ToHttpHistoricalValueUpdate()).ToList(), error));
+            return HttpUtility.CreateHttpResponse(request, new HttpUpdateValuesResponseBody(failed.Select(f => f.ToHttpHistoricalValueUpdate()).ToList(), error), HttpStatusCode.BadRequest);
         }
 
         private HttpResponse HandleHttpUpdateHistoricalValues(HttpRequest request, RouteMatch routeMatch)

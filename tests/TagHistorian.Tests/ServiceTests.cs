@@ -119,6 +119,7 @@ namespace NationalInstruments.Skyline.TagHistorian.Tests
             Assert.Equal(JTokenType.Null, bus["body"]["errors"].Type);
             Assert.Equal(200, (int)_service.Http("POST", $"v1/tags/history/{path}/update-values", new { values = new[] { new { id = ids[1], properties = new JObject { ["a.b"] = "1", ["$c"] = "2" } } } })["statusCode"]);
             Assert.Equal(200, (int)_service.Http("PATCH", $"v1/tags/history/{path}/values/{ids[2]}", new { value = new { id = "other", properties = new { p = "x" } } })["statusCode"]);
+            Assert.Equal(400, (int)_service.Http("PATCH", $"v1/tags/history/{path}/values/not-an-id", new { value = new { properties = new { p = "y" } } })["statusCode"]);
 
             var values = _service.Values(path);
             Assert.Equal("K", (string)values[0]["properties"]["unit"]);
