@@ -740,7 +740,7 @@ namespace NationalInstruments.Skyline.TagHistorian
             // Queries each path separately. A failing path is listed in failed and added as an
             // inner error, but its entry and count are still included. For example, paths A (3
             // values) and B (failed, 0) give a totalCount of 3, failed = [B], and one inner error.
-            foreach (var path in paths ?? new List<string>())
+            foreach (var path in (paths ?? new List<string>()).Distinct())
             {
                 var singleQueryError = HandleQuery(path, skip, take, decimation, startTime, endTime, sortOrder, out var singlePathValues,
                     out var singlePathTotalCount);
