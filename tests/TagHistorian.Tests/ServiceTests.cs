@@ -251,13 +251,21 @@ namespace NationalInstruments.Skyline.TagHistorian.Tests
         }
 
         /// <summary>
+        /// The Config/TagHistorian.json that the tests run with.
+        /// </summary>
+        private static JObject Settings()
+        {
+            return JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Config", "TagHistorian.json")));
+        }
+
+        /// <summary>
         /// A working directory whose Config/TagHistorian.json has the given setting changed.
         /// </summary>
         private static string ConfigFolder(string key, string value)
         {
             var folder = Directory.CreateTempSubdirectory().FullName;
             Directory.CreateDirectory(Path.Combine(folder, "Config"));
-            var settings = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Config", "TagHistorian.json")));
+            var settings = Settings();
             settings["TagHistorian"][key] = value;
             File.WriteAllText(Path.Combine(folder, "Config", "TagHistorian.json"), settings.ToString());
             return folder;
@@ -279,10 +287,10 @@ namespace NationalInstruments.Skyline.TagHistorian.Tests
         /// </summary>
         private static Process StartMongod(int port, string password)
         {
-            var info = new ProcessStartInfo("/usr/bin/python3") { RedirectStandardError = true };
+            var info = new ProcessStartInfo("/usr/bin/python3");
             info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "mongod.py"));
             info.ArgumentList.Add(port.ToString());
-            info.ArgumentList.Add("nitaghistorian");
+            info.ArgumentList.Add((string)Settings()["TagHistorian"]["Mongo.User"]);
             info.ArgumentList.Add(password);
             var process = Process.Start(info);
             for (var i = 0; i < 100; ++i)
@@ -309,8 +317,7 @@ namespace NationalInstruments.Skyline.TagHistorian.Tests
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            var password = (string)JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Config", "TagHistorian.json")))["TagHistorian"]["Mongo.Password"];
-            var mongod = StartMongod(port, password);
+            var mongod = StartMongod(port, (string)Settings()["TagHistorian"]["Mongo.Password"]);
             try
             {
                 using var service = new ServiceFixture(ConfigFolder("Mongo.Port", port.ToString()));
