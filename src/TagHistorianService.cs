@@ -47,7 +47,7 @@ namespace NationalInstruments.Skyline.TagHistorian
         /// A full buffer of this many values is queued for indexing at once.
         /// </summary>
         private const int BulkUpdateSize = 5000;
-        private const int BulkUpdateTimeoutMillieconds = 5000;
+        private const int BulkUpdateTimeoutMilliseconds = 5000;
 
         private const int AgingIntervalMilliseconds = 60000;
         private const int MaxAsyncQueries = 5;
@@ -288,10 +288,10 @@ namespace NationalInstruments.Skyline.TagHistorian
             {
                 while (!_indexingThreadCancellation.IsCancellationRequested)
                 {
-                    // Waits up to BulkUpdateTimeoutMillieconds for a full batch. On a timeout the
+                    // Waits up to BulkUpdateTimeoutMilliseconds for a full batch. On a timeout the
                     // partial buffer is taken instead, so values that never reach BulkUpdateSize
                     // are still written within about five seconds.
-                    if (!_readyBuffers.TryTake(out var values, BulkUpdateTimeoutMillieconds, _indexingThreadCancellation.Token))
+                    if (!_readyBuffers.TryTake(out var values, BulkUpdateTimeoutMilliseconds, _indexingThreadCancellation.Token))
                     {
                         if (_indexingThreadCancellation.IsCancellationRequested)
                         {
