@@ -1,3 +1,4 @@
+using NationalInstruments.Internal;
 using NationalInstruments.Skyline.MessageBus;
 using NationalInstruments.Skyline.SkylineMessageLibrary;
 using NationalInstruments.Skyline.SkylineMessageLibrary.ConfigurationMessages;
@@ -456,7 +457,7 @@ namespace NationalInstruments.Skyline.TagHistorian
         {
             var response = new RootEndpointResponse()
             {
-                Version = "18.5.0.55240",
+                Version = NIAssemblyInfo.FileVersion,
                 VersionDictionary = new Dictionary<string, object>()
                 {
                     ["v1"] = new V1Operations(HttpUtility.GetRequestPrivileges(request))
