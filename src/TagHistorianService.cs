@@ -977,9 +977,9 @@ namespace NationalInstruments.Skyline.TagHistorian
             }
             PublishResponse(new TagHistorianDeleteValuesByIdResponse(generic));
         }
-        private Error HandleDeleteValuesById(string path, IEnumerable<string> values)
+        private Error HandleDeleteValuesById(string path, IEnumerable<string> ids)
         {
-            return _tagHistorianDatabase.DeleteHistoricalValues(path, values, _requestCancellation.Token);
+            return _tagHistorianDatabase.DeleteHistoricalValues(path, ids, _requestCancellation.Token);
         }
 
         private HttpResponse HandleHttpDeleteValuesByRange(HttpRequest request, RouteMatch routeMatch)
