@@ -230,13 +230,13 @@ namespace NationalInstruments.Skyline.TagHistorian
                 // server and would return a handle even for a collection that was never created.
                 var collections = _database.ListCollectionsAsync(new ListCollectionsOptions {Filter = filter}, cancellationToken);
                 collections.Wait(cancellationToken);
-                var metadataCollectionExists = collections.Result.FirstOrDefault(cancellationToken);
+                var metadataCollectionInfo = collections.Result.FirstOrDefault(cancellationToken);
                 // A path can be mapped while its collection is absent, for example after the
                 // collection was dropped; that case also yields a null collection with no error.
-                if (metadataCollectionExists != null)
+                if (metadataCollectionInfo != null)
                 {
                     collection =
-                        _database.GetCollection<MetadataModel>(metadataCollectionExists["name"].AsString);
+                        _database.GetCollection<MetadataModel>(metadataCollectionInfo["name"].AsString);
                 }
 
             }
@@ -984,12 +984,12 @@ namespace NationalInstruments.Skyline.TagHistorian
                 results.Wait(cancellationToken);
                 // All matching values for the path are loaded into memory before sorting, so the
                 // cost grows with the path's total sample count.
-                var metadataCollections = results.Result.ToEnumerable(cancellationToken);
+                var metadataModels = results.Result.ToEnumerable(cancellationToken);
 
                 var bucketCounter = 0;
 
                 // Walk the subbuckets and find our count values
-                foreach (var metadataModel in metadataCollections)
+                foreach (var metadataModel in metadataModels)
                 {
                     bucketCounter++;
                     sampleCountValues.AddRange(
@@ -1508,10 +1508,10 @@ namespace NationalInstruments.Skyline.TagHistorian
                     // not run against an open cursor.
                     foreach (var metadataModel in query.Result.ToList())
                     {
-                        var update = Builders<MetadataModel>.Filter.Where(m => m.Id.Equals(metadataModel.Id));
-                        var values = Builders<MetadataModel>.Update.Set(m => m.OneDecimation,
+                        var idFilter = Builders<MetadataModel>.Filter.Where(m => m.Id.Equals(metadataModel.Id));
+                        var update = Builders<MetadataModel>.Update.Set(m => m.OneDecimation,
                             new List<HistoricalValueModel> {metadataModel.Values.FirstOrDefault()});
-                        metadataCollection.UpdateOneAsync(update, values, null, cancellationToken)
+                        metadataCollection.UpdateOneAsync(idFilter, update, null, cancellationToken)
                             .Wait(cancellationToken);
                     }
                 }
