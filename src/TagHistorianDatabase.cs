@@ -170,7 +170,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                     // The lookup is an exact match on Path; it does not use the text index, so
                     // paths differing only by case or punctuation map to different collections.
                     var results = collection.FindAsync(Builders<PathMapModel>.Filter.Where(s => s.Path.Equals(path)),
-                        (FindOptions<PathMapModel>) null, cancellationToken);
+                        null, cancellationToken);
                     results.Wait(cancellationToken);
                     // Only the first mapping is read; if duplicate entries for one path existed,
                     // the rest would be ignored.
@@ -279,7 +279,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                     {
                         // The id is the hex string of a fresh ObjectId, which keeps the derived
                         // collection name unique per path.
-                        var newCollectionId = new BsonObjectId(ObjectId.GenerateNewId()).ToString();
+                        var newCollectionId = ObjectId.GenerateNewId().ToString();
 
                         // Need to store this path in the database.
                         var pathMapCollection = _database.GetCollection<PathMapModel>(PathMapCollectionName);
@@ -364,7 +364,7 @@ namespace NationalInstruments.Skyline.TagHistorian
 
                 // A fresh id is assigned to every value here, overwriting whatever id the caller
                 // supplied; later deletes and updates by id rely on this id.
-                historicalValueModel.Id = new BsonObjectId(ObjectId.GenerateNewId()).ToString();
+                historicalValueModel.Id = ObjectId.GenerateNewId().ToString();
                 // One atomic update sets the bucket key, counts the value, appends it to Values,
                 // and keeps OneDecimation at a single element: $push with $each, $sort ascending
                 // by Timestamp and $slice 1 leaves only the earliest value in the bucket.
@@ -980,7 +980,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                 // Find subbuckets that have sample count values
                 var filter = Builders<MetadataModel>.Filter.ElemMatch(m => m.Values,
                     v => v.ExpirationDate.Equals(DateTime.MinValue.ToUniversalTime()));
-                var results = metadataCollection.FindAsync(filter, (FindOptions<MetadataModel>) null, cancellationToken);
+                var results = metadataCollection.FindAsync(filter, null, cancellationToken);
                 results.Wait(cancellationToken);
                 // All matching values for the path are loaded into memory before sorting, so the
                 // cost grows with the path's total sample count.
@@ -1502,7 +1502,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                     var filter =
                         Builders<MetadataModel>.Filter.Size(m => m.OneDecimation, 0) &
                         Builders<MetadataModel>.Filter.Not(Builders<MetadataModel>.Filter.Size(v => v.Values, 0));
-                    var query = metadataCollection.FindAsync(filter, (FindOptions<MetadataModel>) null, cancellationToken);
+                    var query = metadataCollection.FindAsync(filter, null, cancellationToken);
                     query.Wait(cancellationToken);
                     // ToList loads the matching buckets fully before updating so the updates do
                     // not run against an open cursor.
