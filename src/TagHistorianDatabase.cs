@@ -592,14 +592,11 @@ namespace NationalInstruments.Skyline.TagHistorian
                     Sort = sorter,
                     Limit = 1
                 };
-                // The bound is copied into a local so the filter expression captures a plain value
-                // rather than the parameter.
-                var time = beginRange;
                 // Min looks for the first bucket at or after the start, inclusive. Max looks for
                 // the last bucket strictly before the end, exclusive.
                 var filter = getMin ?
-                    Builders<MetadataModel>.Filter.Where(m => m.Timestamp >= time) :
-                    Builders<MetadataModel>.Filter.Where(m => m.Timestamp < time);
+                    Builders<MetadataModel>.Filter.Where(m => m.Timestamp >= beginRange) :
+                    Builders<MetadataModel>.Filter.Where(m => m.Timestamp < beginRange);
                 var minOrMaxResults = metadataCollection.FindAsync(filter, options, cancellationToken);
                 minOrMaxResults.Wait(cancellationToken);
 
@@ -654,11 +651,10 @@ namespace NationalInstruments.Skyline.TagHistorian
                         Limit = 1
                     };
                     // This query should index one record based on the filter, which is a decimation count
-                    var start = queryStart;
                     // The range is half-open [queryStart, queryEnd), so adjacent decimation steps
                     // never pick the same bucket twice. No sort is given, so which bucket in the
                     // range is used is up to the server.
-                    var filter = Builders<MetadataModel>.Filter.Where(m => m.Timestamp >= start && m.Timestamp < queryEnd);
+                    var filter = Builders<MetadataModel>.Filter.Where(m => m.Timestamp >= queryStart && m.Timestamp < queryEnd);
                     var rawValues = metadataCollection.FindAsync(filter, options, cancellationToken);
                     rawValues.Wait(cancellationToken);
                     result = rawValues.Result.FirstOrDefault(cancellationToken);
