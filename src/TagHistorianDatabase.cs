@@ -245,7 +245,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                 _traceLogger.Error("Database error while getting metadata collection: " + e.Message);
                 return new Error(TagHistorianErrorCodes.DatabaseError);
             }
-              catch (OperationCanceledException)
+            catch (OperationCanceledException)
             {
                 return new Error(TagHistorianErrorCodes.OperationCanceled);
             }
@@ -383,7 +383,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                     _traceLogger.Error("Database error while inserting historical values: " + e.Message);
                     return new Error(TagHistorianErrorCodes.DatabaseError);
                 }
-                  catch (OperationCanceledException)
+                catch (OperationCanceledException)
                 {
                     return new Error(TagHistorianErrorCodes.OperationCanceled);
                 }
@@ -561,7 +561,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                 _traceLogger.Error("Database error while performing query: " + e.Message);
                 return new Error(TagHistorianErrorCodes.DatabaseError);
             }
-              catch (OperationCanceledException)
+            catch (OperationCanceledException)
             {
                 return new Error(TagHistorianErrorCodes.OperationCanceled);
             }
@@ -1086,7 +1086,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                     _traceLogger.Error("Database error while getting historical values: " + e.Message);
                     return new Error(TagHistorianErrorCodes.DatabaseError);
                 }
-                 catch (OperationCanceledException)
+                catch (OperationCanceledException)
                 {
                     return new Error(TagHistorianErrorCodes.OperationCanceled);
                 }
@@ -1137,10 +1137,10 @@ namespace NationalInstruments.Skyline.TagHistorian
                     _traceLogger.Error("Database error while deleting historical values: " + e.Message);
                     return new Error(TagHistorianErrorCodes.DatabaseError);
                 }
-                 catch (Exception e) when (e is FormatException || e.InnerException is FormatException)
-                    {
-                        return new Error(TagHistorianErrorCodes.InvalidId, historicalValueModel.Id);
-                    }
+                catch (Exception e) when (e is FormatException || e.InnerException is FormatException)
+                {
+                    return new Error(TagHistorianErrorCodes.InvalidId, historicalValueModel.Id);
+                }
                 catch (OperationCanceledException)
                 {
                     return new Error(TagHistorianErrorCodes.OperationCanceled);
@@ -1191,10 +1191,10 @@ namespace NationalInstruments.Skyline.TagHistorian
                     _traceLogger.Error("Database error while deleting historical values: " + e.Message);
                     return new Error(TagHistorianErrorCodes.DatabaseError);
                 }
-                 catch (Exception e) when (e is FormatException || e.InnerException is FormatException)
-                    {
-                        return new Error(TagHistorianErrorCodes.InvalidId, id);
-                    }
+                catch (Exception e) when (e is FormatException || e.InnerException is FormatException)
+                {
+                    return new Error(TagHistorianErrorCodes.InvalidId, id);
+                }
                 catch (OperationCanceledException)
                 {
                     return new Error(TagHistorianErrorCodes.OperationCanceled);
@@ -1242,7 +1242,7 @@ namespace NationalInstruments.Skyline.TagHistorian
                 _traceLogger.Error("Database error while deleting historical values by date range: " + e.Message);
                 return new Error(TagHistorianErrorCodes.DatabaseError);
             }
-               catch (OperationCanceledException)
+            catch (OperationCanceledException)
             {
                 return new Error(TagHistorianErrorCodes.OperationCanceled);
             }
