@@ -28,7 +28,7 @@ namespace NationalInstruments.Skyline.TagHistorian
             using(var streamWriter = new StreamWriter(memoryStream))
             using(var csvWriter = new CsvWriter(streamWriter))
             {
-                AddHeader(csvWriter, _staticFields);
+                AddHeader(csvWriter, _headerFields);
 
                 foreach(var value in values)
                 {
@@ -73,7 +73,7 @@ namespace NationalInstruments.Skyline.TagHistorian
             }
         }
 
-        private List<string> _staticFields = new List<string>
+        private List<string> _headerFields = new List<string>
         {
             "Path",
             "Type",
